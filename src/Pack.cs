@@ -61,8 +61,8 @@ namespace SoldaLin {
 		static void Count(int n) => Require(n > 0 && n <= Cap, "索引数量异常或资源包为空。");
 		public static List<Cel> Load(string path, CurrentFile doc = null, string password = null) {
 			path = MainFile(path);
-			if(Directory.Exists(path)) return IO.Folder(path);
-			if(IO.Raster(path)) { var result = IO.LoadImages(path); doc?.SetRaster(result); return result; }
+			if(Directory.Exists(path)) return IO.Folder(path, false);
+			if(IO.Raster(path)) { var result = IO.LoadImages(new[] { path }); doc?.SetRaster(result); return result; }
 			// With a document, frames are read through the document's own source; the read-back
 			// check in Save passes no document and gets a fresh FileSource.
 			var source = doc == null ? new FileSource(path) : doc.Source;

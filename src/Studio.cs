@@ -367,7 +367,7 @@ sealed class Studio : Form {
 	/// </summary>
 	void History(bool forward) {
 		Stop();
-		var source=forward?redo:undo, other=forward?undo:redo;
+		var source=forward?redo:undo; var other=forward?undo:redo;
 		if (source.Count==0) { Info(forward?"没有可以重做的操作":"没有可以撤销的操作"); return; }
 		other.Add(data);
 		var next=source.Last(); source.RemoveAt(source.Count-1);

@@ -37,9 +37,9 @@ namespace SoldaLin {
             // Keeping offsets only makes sense when an existing frame is replaced, so the flag is
             // forced false for the two modes that only add frames.
             KeepOffsets = keep && (mode == ImportMode.Overwrite || mode == ImportMode.Selected);
-            // Replace always starts at total, which makes it an append; Selected starts at its
+            // Append always starts at total; Selected starts at its
             // first selected index; the other modes use the caller's start.
-            Start = mode == ImportMode.Replace ? total : (mode == ImportMode.Selected && selection.Length > 0 ? selection[0] : start);
+            Start = mode == ImportMode.Append ? total : (mode == ImportMode.Selected && selection.Length > 0 ? selection[0] : start);
             // Defaults to the unchanged count, so a plan that stops early on an error still
             // reports a valid total.
             ResultCount = total;
@@ -86,9 +86,9 @@ namespace SoldaLin {
             // actual import.
             if (Total != current.Count || Incoming != incoming.Count) throw new InvalidOperationException("帧数有变化，请重新导入。");
             List<Cel> result = new List<Cel>(ResultCount);
-            // Splices incoming between current[0..Start) and current[Start..); for Replace, Start
+            // Splices incoming between current[0..Start) and current[Start..); for Append, Start
             // == total, so nothing follows the new frames.
-            if (Mode == ImportMode.Insert || Mode == ImportMode.Replace) {
+            if (Mode == ImportMode.Insert || Mode == ImportMode.Append) {
                 for (int i = 0; i < Start; i++) result.Add(current[i]);
                 result.AddRange(incoming);
                 for (int i = Start; i < current.Count; i++) result.Add(current[i]);
