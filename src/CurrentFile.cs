@@ -21,9 +21,11 @@ internal sealed class CurrentFile { public string FileName, SideName; string sta
     public int Format=-1; public string Blocked=""; public bool Raster; public int OriginalX, OriginalY; internal int NativeKind=-1; internal Pak.Layout GeeLayout; internal byte[] GeeHead; internal string Password; internal byte[] OriginalHeader;
     /// <summary>
     /// With this sharing mode, another program holding the file open for writing makes the handle
-    /// invalid, which sends SavePart to the in-place rewrite path.
+    /// invalid, which sends SavePart to the in-place rewrite path. Without kernel32 (Mono), opening a
+    /// FileStream with the same sharing gives the answer.
     /// </summary>
-    static bool MayReplace(string path){using(SafeFileHandle held=CreateFile(path,0x10000,FileShare.Read|FileShare.Delete,IntPtr.Zero,3,0,IntPtr.Zero)){return!held.IsInvalid;}}
+    static bool MayReplace(string path){try{using(SafeFileHandle held=CreateFile(path,0x10000,FileShare.Read|FileShare.Delete,IntPtr.Zero,3,0,IntPtr.Zero)){return!held.IsInvalid;}}
+        catch(Exception missing)when(missing is DllNotFoundException||missing is EntryPointNotFoundException){try{using(new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete))return true;}catch(IOException){return false;}}}
     /// <summary>
     /// The side part is prepared and published before the main file. Stamps are checked again after
     /// preparing, so a change made meanwhile still aborts. A failed publish restores both parts and
