@@ -1,8 +1,8 @@
 /*
  * Asks the user for a folder and returns its path, or null on cancel. It first drives the shell
- * dialog through COM interop. A COMException anywhere in creating, configuring or showing it
- * switches to a FolderBrowserDialog with the same title. The finally block releases whichever COM
- * objects were obtained.
+ * dialog through COM interop. A COMException anywhere in creating, configuring or showing it, or a
+ * DllNotFoundException where COM is missing (Mono), switches to a FolderBrowserDialog with the same
+ * title. The finally block releases whichever COM objects were obtained.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -85,7 +85,7 @@ namespace SoldaLin
                 item.GetDisplayName(0x80058000, out path);
                 return path;
             }
-            catch (COMException)
+            catch (Exception missing) when (missing is COMException || missing is DllNotFoundException)
             {
                 using (FolderBrowserDialog dialog = new FolderBrowserDialog())
                 {

@@ -29,6 +29,32 @@ public class StartTests {
             Assert.That(studio.Visible && studio.IsHandleCreated && studio.Controls.Count > 0);
         }
     }
+    static T Field<T>(Studio studio, string name) => (T)typeof(Studio).GetField(name, Hidden).GetValue(studio);
+    const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+    static Cel Flip(Cel frame, int index) => frame.Flip();
+    static void Invoke(Studio studio, string name, object argument) => typeof(Studio).GetMethod(name, Hidden).Invoke(studio, new[] { argument });
+    [Test] public void DroppedFolderListsAndOpensPackages() {
+        string dir = Make.Dir(); Directory.CreateDirectory(Path.Combine(dir, "Data"));
+        string wzl = Path.Combine(dir, "Data", "a.wzl"), pak = Path.Combine(dir, "Data", "b.pak");
+        Pack.Save(wzl, 0, Make.Frames());
+        Conversion.Write(pak, 1, Make.Frames(), "gameofmir", 100, null);
+        using (var studio = new Studio()) {
+            studio.Show(); Application.DoEvents();
+            studio.Drop(new[] { dir }); Application.DoEvents();
+            var tree = Field<TreeView>(studio, "tree");
+            Assert.That(tree.Nodes.Cast<TreeNode>().Any(g => g.Nodes.Cast<TreeNode>().Any(n => n.Tag as string == pak)));
+            studio.Drop(new[] { Pack.Pair(wzl) });
+            Assert.That(Field<List<Cel>>(studio, "data").Count, Is.EqualTo(3));
+            var opened = Field<List<Cel>>(studio, "data");
+            Invoke(studio, "Change", Delegate.CreateDelegate(typeof(Studio).GetMethod("Change", Hidden).GetParameters()[0].ParameterType, typeof(StartTests).GetMethod("Flip", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));
+            Assert.That(Field<List<Cel>>(studio, "data")[0], Is.Not.SameAs(opened[0]));
+            Invoke(studio, "History", false);
+            Assert.That(Field<List<Cel>>(studio, "data"), Is.SameAs(opened));
+            studio.Drop(new[] { pak });
+            Assert.That(Field<List<Cel>>(studio, "data")[2].W, Is.EqualTo(6));
+            Assert.That(Field<Dictionary<string, Passwords>>(studio, "verdicts")[pak].VerifiedDefault, Is.EqualTo("gameofmir"));
+        }
+    }
 }
 
 public class ArchiveTests {
