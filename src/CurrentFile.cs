@@ -42,7 +42,7 @@ internal sealed class CurrentFile { public string FileName, SideName; string sta
     /// The result is "" for no path, "-" for a missing file, and otherwise length plus UTC write
     /// ticks, so a same-length rewrite is still caught by its write time.
     /// </summary>
-    static string Stamp(string name){if(name==null)return "";var info=new FileInfo(name);return!info.Exists?"-":info.Length+"/"+info.LastWriteTimeUtc.Ticks;}
+    internal static string Stamp(string name){if(name==null)return "";var info=new FileInfo(name);return!info.Exists?"-":info.Length+"/"+info.LastWriteTimeUtc.Ticks;}
     /// <summary>
     /// For raster images the side file is the same-named .txt in a Placements folder beside the
     /// image. Both stamps taken here are the baseline for CheckStamp.

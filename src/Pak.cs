@@ -52,9 +52,7 @@ internal static class Pak {
         public byte[] Data(byte[] data) => kind == 2 ? ArchiveKey.Rc(data, state) : data;
     }
 
-    static byte[] Head(string path, int length) {
-        using (var fs = IO.Open(path)) { var b = new byte[length]; int n = 0, got; while (n < length && (got = fs.Read(b, n, length - n)) > 0) n += got; return n == length ? b : null; }
-    }
+    static byte[] Head(string path, int length) => new FileInfo(path).Length >= length ? IO.Bytes(path, 0, length) : null;
     static int Kind(string path) {
         var b = File.Exists(path) ? Head(path, 12) : null;
         if (b == null) return -1;

@@ -20,9 +20,8 @@ internal sealed class Passwords {
     public static readonly Color Good = Color.FromArgb(22, 135, 76), Bad = Color.FromArgb(200, 45, 45);
     public readonly int State; public readonly string Detail; public string VerifiedDefault;
     readonly string stamp;
-    public Passwords(string path, int state, string detail) { State = state; Detail = detail; stamp = Stamp(path); }
-    static string Stamp(string path) { var info = new FileInfo(path); return info.Exists ? info.Length + "/" + info.LastWriteTimeUtc.Ticks : "-"; }
-    public bool Current(string path) => Stamp(path) == stamp;
+    public Passwords(string path, int state, string detail) { State = state; Detail = detail; stamp = CurrentFile.Stamp(path); }
+    public bool Current(string path) => CurrentFile.Stamp(path) == stamp;
 
     public static bool Applies(string path) => (IO.Ext(path) == ".pak" || IO.Ext(path) == ".jpk") && !Directory.Exists(path);
     public static bool IsBook(string path) => new[] { ".txt", ".ini", ".csv", ".lst" }.Contains(IO.Ext(path)) && File.Exists(path);
