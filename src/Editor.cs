@@ -794,8 +794,8 @@ namespace SoldaLin
                     // mismatched password is reported directly.
                     int data = encrypted ? Unseal(original, entry.Check, password) : 0;
                     byte[] raw = new byte[entry.Size];
-                    // Only InvalidDataException is caught, which covers Require failures and
-                    // corrupt Deflate data.
+                    // InvalidDataException covers Require failures and corrupt Deflate data; Mono
+                    // reports corrupt Deflate data as IOException, caught for encrypted entries.
                     try
                     {
                         using (MemoryStream input = new MemoryStream(original, data, original.Length - data))
@@ -821,6 +821,10 @@ namespace SoldaLin
                         if (encrypted)
                             throw Failed(); // Encrypted Deflate failed its CRC/structure check.
                         throw;
+                    }
+                    catch (IOException) when (encrypted)
+                    {
+                        throw Failed();
                     }
                     // The bitmap is disposed once Cel.Image returns.
                     using (Bitmap bitmap = Pixels.Decode(raw))

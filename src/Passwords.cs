@@ -3,9 +3,10 @@
  * PAK/JPK file (State 1), was refused (-1) or could not be tried (0); it stays current while the
  * file keeps the length and write time it had when checked. PasswordBook answers a file's password
  * from, in order, this session's entries, the program's own remembered entries, and imported
- * password books. Remembered entries live in a plain settings file of the program's own, one
- * "full path|password" line each; an imported book uses the same line form with a file name or a
- * relative path before the bar, and is kept for this session only.
+ * password books. Remembered entries live in a settings file of the program's own, "full path|password"
+ * lines encrypted for the current user with the framework's data protection; a file that cannot be
+ * decrypted is an empty book. An imported book is a plain text file of the same line form with a file
+ * name or a relative path before the bar, and is kept for this session only.
  */
 namespace SoldaLin;
 
@@ -14,6 +15,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 
 internal sealed class Passwords {
@@ -52,7 +54,11 @@ internal sealed class PasswordBook {
     /// <summary>file names the settings file; null is the program's own book in the user's application data.</summary>
     public PasswordBook(string file) {
         store = file ?? Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldaLin"), "passwords.txt");
-        if (File.Exists(store)) foreach (var entry in Entries(File.ReadAllLines(store, Encoding.UTF8))) saved[entry.Key] = entry.Value;
+        if (File.Exists(store)) foreach (var entry in Entries(Decrypt(File.ReadAllBytes(store)).Split('\n'))) saved[entry.Key] = entry.Value;
+    }
+    static string Decrypt(byte[] raw) {
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(raw, null, DataProtectionScope.CurrentUser)); }
+        catch (CryptographicException) { return ""; }
     }
     static IEnumerable<KeyValuePair<string, string>> Entries(IEnumerable<string> lines) {
         foreach (string line in lines) {
@@ -71,7 +77,8 @@ internal sealed class PasswordBook {
     public void Forget(string path) { session.Remove(Full(path)); if (saved.Remove(Full(path))) Save(); }
     void Save() {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(store)));
-        File.WriteAllLines(store, saved.Select(e => e.Key + "|" + e.Value).ToArray(), new UTF8Encoding(false));
+        byte[] text = Encoding.UTF8.GetBytes(string.Join("\n", saved.Select(e => e.Key + "|" + e.Value).ToArray()));
+        File.WriteAllBytes(store, ProtectedData.Protect(text, null, DataProtectionScope.CurrentUser));
     }
     /// <summary>The imported entry whose name matches the end of the path at a folder boundary; the longest name wins.</summary>
     public string Imported(string path) {

@@ -435,7 +435,7 @@ namespace SoldaLin
                 // 明确再次添加应显示被移除的文件。
                 if (excluded.RemoveAll(p => string.Equals(main, p, StringComparison.OrdinalIgnoreCase)
                         || Directory.Exists(main)
-                        && p.StartsWith(main.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) > 0)
+                        && p.StartsWith(main.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) > 0)
                     changed = true;
             }
             // The queue is rebuilt only if an input was new or an excluded path came back.

@@ -223,7 +223,7 @@ sealed class Studio : Form {
 	/// </summary>
 	string Category(string path) {
 		if (groupMode.SelectedIndex==1) return IO.Ext(path).TrimStart('.').ToUpperInvariant();
-		if (groupMode.SelectedIndex==2) { var parent=Path.GetDirectoryName(path); return folder!="" && parent.StartsWith(folder+"\\", StringComparison.OrdinalIgnoreCase) ? parent.Substring(folder.Length+1) : new DirectoryInfo(parent).Name; }
+		if (groupMode.SelectedIndex==2) { var parent=Path.GetDirectoryName(path); return folder!="" && parent.StartsWith(folder+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? parent.Substring(folder.Length+1) : new DirectoryInfo(parent).Name; }
 		return Usage(path);
 	}
 

@@ -34,8 +34,9 @@ public class StartTests {
     static Cel Flip(Cel frame, int index) => frame.Flip();
     static void Invoke(Studio studio, string name, object argument) => typeof(Studio).GetMethod(name, Hidden).Invoke(studio, new[] { argument });
     [Test] public void DroppedFolderListsAndOpensPackages() {
-        string dir = Make.Dir(); Directory.CreateDirectory(Path.Combine(dir, "Data"));
-        string wzl = Path.Combine(dir, "Data", "a.wzl"), pak = Path.Combine(dir, "Data", "b.pak");
+        string dir = Make.Dir(), a = Path.Combine("A", "Data"), b = Path.Combine("B", "Data");
+        Directory.CreateDirectory(Path.Combine(dir, a)); Directory.CreateDirectory(Path.Combine(dir, b));
+        string wzl = Path.Combine(dir, a, "a.wzl"), pak = Path.Combine(dir, b, "b.pak");
         Pack.Save(wzl, 0, Make.Frames());
         Conversion.Write(pak, 1, Make.Frames(), "gameofmir", 100, null);
         using (var studio = new Studio()) {
@@ -43,6 +44,8 @@ public class StartTests {
             studio.Drop(new[] { dir }); Application.DoEvents();
             var tree = Field<TreeView>(studio, "tree");
             Assert.That(tree.Nodes.Cast<TreeNode>().Any(g => g.Nodes.Cast<TreeNode>().Any(n => n.Tag as string == pak)));
+            Field<ComboBox>(studio, "groupMode").SelectedIndex = 2;
+            Assert.That(tree.Nodes.Cast<DirectoryGroup>().Select(g => g.Title), Is.EqualTo(new[] { a, b }));
             studio.Drop(new[] { Pack.Pair(wzl) });
             Assert.That(Field<List<Cel>>(studio, "data").Count, Is.EqualTo(3));
             var opened = Field<List<Cel>>(studio, "data");
@@ -120,6 +123,7 @@ public class PasswordTests {
         var first = new PasswordBook(store); first.Persist(a, "p|1"); first.Set(b, "session");
         var second = new PasswordBook(store);
         Assert.That(second.Get(a), Is.EqualTo("p|1")); Assert.That(second.Get(b), Is.Null);
+        Assert.That(Encoding.UTF8.GetString(File.ReadAllBytes(store)), Does.Not.Contain("p|1"));
         second.Forget(a);
         Assert.That(new PasswordBook(store).Get(a), Is.Null);
     }
