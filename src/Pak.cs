@@ -66,7 +66,8 @@ internal static class Pak {
     static Layout Template(string path) {
         if (Kind(path) != 0) return null;
         var head = Head(path, Top + 256); if (head == null) return null;
-        Func<Layout, bool> fits = l => l.Head.SequenceEqual(head.Skip(Top).ToArray());
+        var check = head.Skip(Top).ToArray();
+        Func<Layout, bool> fits = l => l.Head.SequenceEqual(check);
         var found = known.FirstOrDefault(fits);
         if (found == null && !known.Any(l => l.Password == Defaults[0])) { var first = new Layout(Defaults[0]); known.Add(first); if (fits(first)) found = first; }
         return found;

@@ -20,7 +20,7 @@ internal static class ServerText {
     public static FontFamily Family => family ??= FindFamily(false);
     /// <summary>With rows=true the tree's rows take the same family as the rest of the UI.</summary>
     public static FontFamily FindFamily(bool rows) {
-        if (rows && family != null) return family;
+        if (rows) return Family;
         using (var installed = new InstalledFontCollection())
             foreach (string name in Wanted)
                 foreach (FontFamily f in installed.Families) if (f.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) return f;
