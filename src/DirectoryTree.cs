@@ -2,9 +2,9 @@
  * Shows folder groups in an owner-drawn tree whose rows are painted once into bitmaps and reused.
  * DirectoryGroup nodes keep their title and count apart so the count can be drawn right-aligned.
  * OnDrawNode looks each node up in the row cache and repaints through RenderRow only when
- * selection, expansion, size, colours, font or text differ from the cached state. RenderRow draws
- * text with Letters, sized through WidthOf. Up to 96 rows are cached, and ClearRows, also run on
- * dispose, frees their bitmaps.
+ * selection, expansion, children, size, colours, font or text differ from the cached state.
+ * RenderRow draws text with Letters, sized through WidthOf. Up to 96 rows are cached, and
+ * ClearRows, also run on dispose, frees their bitmaps.
  */
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace SoldaLin
         /// Row records the state a cached bitmap was drawn for, so OnDrawNode can tell when it is
         /// stale.
         /// </summary>
-        private sealed class Row { internal Bitmap Image; internal Color Fore, Back; internal bool Selected, Expanded; internal string Text; internal Font Font; }
+        private sealed class Row { internal Bitmap Image; internal Color Fore, Back; internal bool Selected, Expanded, Children; internal string Text; internal Font Font; }
         private readonly Dictionary<TreeNode, Row> rows = new Dictionary<TreeNode, Row>();
         /// <summary>
         /// Nodes in the order they were first cached, used to evict the oldest once the cache is
@@ -122,7 +122,8 @@ namespace SoldaLin
             Row row;
             if (!rows.TryGetValue(node, out row) || row.Selected != selected || row.Expanded != expanded ||
                 row.Image.Width != width || row.Image.Height != height || row.Fore != node.ForeColor ||
-                row.Back != BackColor || row.Font != Font || row.Text != node.Text)
+                row.Back != BackColor || row.Font != Font || row.Text != node.Text ||
+                row.Children != node.Nodes.Count > 0)
             {
                 Bitmap image = new Bitmap(width, height, PixelFormat.Format32bppPArgb);
                 // The new bitmap is rendered before the old one is released. A failure therefore
@@ -139,7 +140,7 @@ namespace SoldaLin
                     order.Enqueue(node);
                 }
                 rows[node] = row = new Row { Image = image, Fore = node.ForeColor, Back = BackColor,
-                    Selected = selected, Expanded = expanded, Text = node.Text, Font = Font };
+                    Selected = selected, Expanded = expanded, Text = node.Text, Font = Font, Children = node.Nodes.Count > 0 };
             }
             e.Graphics.DrawImageUnscaled(row.Image, 0, e.Bounds.Top);
         }

@@ -539,8 +539,8 @@ namespace SoldaLin
                         // to match. Adding 1<<19 rounds, and the shift by 20 returns to byte
                         // scale. Shift binds looser than addition, so that shift applies to the
                         // whole sum.
-                        int value = pass[k + u.L] * v.W0 + pass[k + u.A] * v.W1
-                            + pass[k + u.B] * v.W2 + pass[k + u.R] * v.W3
+                        int value = pass[k + v.L] * v.W0 + pass[k + v.A] * v.W1
+                            + pass[k + v.B] * v.W2 + pass[k + v.R] * v.W3
                             + ((A + I - R - D) * mask << 10) + (1 << 19) >> 20;
                         int n = Math.Min(Math.Min(A, R), Math.Min(D, I));
                         int x1 = Math.Max(Math.Max(A, R), Math.Max(D, I));

@@ -204,8 +204,8 @@ internal sealed class Film : Board {
 					if (cache.Count >= capacity) { Cel stale = cachedOrder.Dequeue(); Bitmap old = cache[stale]; if (old != null) old.Dispose(); cache.Remove(stale); }
 					cache[item] = bmp; cachedOrder.Enqueue(item);
 				}
-				// The thumbnail is centred in the image area without further scaling.
-				if (bmp != null) g.DrawImageUnscaled(bmp, x + (imageArea.Width - bmp.Width) / 2, y + (imageArea.Height - bmp.Height) / 2);
+				// The thumbnail is centred in the image area at its pixel size, without further scaling.
+				if (bmp != null) g.DrawImage(bmp, x + (imageArea.Width - bmp.Width) / 2, y + (imageArea.Height - bmp.Height) / 2, bmp.Width, bmp.Height);
 				else UI.Draw(g, item.Empty ? "空" : "异常", f, item.Empty ? (Dark ? Color.FromArgb(169, 182, 202) : UI.Muted) : Color.IndianRed, imageArea, true);
 				using (Pen active_pen = new Pen(selected || active ? UI.Blue : UI.Line, active ? 2 : 1)) g.DrawRectangle(active_pen, tile);
 				// 显示比较集中更大的帧时，标签前加“大”，格子较窄时改画下划线标记。

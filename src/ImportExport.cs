@@ -145,10 +145,11 @@ namespace SoldaLin {
                     int frames = image.GetFrameCount(dim);
                     for(int i = 0; i < frames; i++) {
                         image.SelectActiveFrame(dim, i);
-                        // Each frame is drawn into a fresh bitmap, which detaches it from the file
-                        // stream and from the active frame selection.
+                        // Each frame is drawn at its pixel size, whatever its stored resolution, into
+                        // a fresh bitmap, which detaches it from the file stream and from the active
+                        // frame selection.
                         using(var copy = new Bitmap(image.Width, image.Height))
-                        using(Graphics g = Graphics.FromImage(copy)) { g.DrawImageUnscaled(image, 0, 0); list.Add(Cel.Image(copy, sx, sy)); }
+                        using(Graphics g = Graphics.FromImage(copy)) { g.DrawImage(image, 0, 0, image.Width, image.Height); list.Add(Cel.Image(copy, sx, sy)); }
                     }
                 }
             }

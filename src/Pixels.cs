@@ -228,7 +228,7 @@ namespace SoldaLin
             using (var b = new System.Drawing.Bitmap(rect.Width, rect.Height))
             {
                 using (var g = System.Drawing.Graphics.FromImage(b))
-                    foreach (var f in frames) if (!f.Empty) using (var layer = f.Bitmap()) g.DrawImageUnscaled(layer, f.X - rect.Left, f.Y - rect.Top);
+                    foreach (var f in frames) if (!f.Empty) using (var layer = f.Bitmap()) g.DrawImage(layer, f.X - rect.Left, f.Y - rect.Top, layer.Width, layer.Height);
                 return Image(b, rect.X, rect.Y);
             }
         }
@@ -243,7 +243,7 @@ namespace SoldaLin
                 // Even an empty frame yields a non-empty, fully transparent image of the requested
                 // size.
                 if (!Empty)
-                    using (var layer = Bitmap()) g.DrawImageUnscaled(layer, X - bounds.X, Y - bounds.Y);
+                    using (var layer = Bitmap()) g.DrawImage(layer, X - bounds.X, Y - bounds.Y, layer.Width, layer.Height);
                 return Image(b, bounds.X, bounds.Y);
             }
         }

@@ -310,9 +310,8 @@ sealed class Studio : Form {
 	/// </summary>
 	public void Drop(string[] files) {
 		if (files==null || files.Length==0) return;
-		string[] books=files.Where(Passwords.IsBook).ToArray();
+		string[] books=files.Where(Passwords.IsBook).ToArray(); int read=0;
 		if (books.Length>0) {
-			int read=0;
 			// `this.book` is needed here because the loop variable is also called `book`.
 			foreach (string book in books) read+=this.book.Import(book);
 			files=files.Where(f=>!Passwords.IsBook(f)).ToArray();
@@ -329,7 +328,7 @@ sealed class Studio : Form {
 		if (added) { this.book.Bind(catalog); BuildTree(); }
 		// The catalog is verified when books came with the drop or several packages were dropped
 		// together.
-		if (books.Length>0 || paths.Length>1) CheckCatalog(books.Length>0,this.book.Count);
+		if (books.Length>0 || paths.Length>1) CheckCatalog(books.Length>0,read);
 		LoadFile(paths[0]);
 	}
 
@@ -878,7 +877,7 @@ sealed class Studio : Form {
 			var sample=UI.Text(dialog,"Data\\示例.pak|对应密码",20,86,468,36,true); sample.BackColor=UI.Pale; sample.ForeColor=UI.Blue;
 			UI.Text(dialog,"支持 UTF-8、GBK、UTF-16。导入的密码仅本次有效。右键手动填写并验证成功的密码会加密保存在当前 Windows 用户下，可右键忘记。",20,126,468,80,false);
 			Action refresh=()=>summary.Text="已导入 "+book.Count+" 条    ·    当前目录已验证 "+catalog.Count(p=>verdicts.ContainsKey(p)&&verdicts[p].State==1)+" 个";
-			UI.Btn(dialog,"清空导入记录",20,224,137,()=>{ book.Clear(); verdicts.Clear(); CheckCatalog(false,0); refresh(); },false,32);
+			UI.Btn(dialog,"清空导入记录",20,224,137,()=>{ book.Clear(); verdicts.Clear(); RefreshMarks(); CheckCatalog(false,0); refresh(); },false,32);
 			var cancel=UI.Btn(dialog,"关闭",388,224,98,()=>{},false,32); cancel.DialogResult=DialogResult.Cancel; dialog.CancelButton=cancel;
 			var choose=UI.Btn(dialog,"导入密码本",240,224,137,()=>{if(ChooseBook()!=0) refresh();},true,32);
 			dialog.AcceptButton=choose;

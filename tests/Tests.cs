@@ -58,6 +58,15 @@ public class StartTests {
             Assert.That(Field<Dictionary<string, Passwords>>(studio, "verdicts")[pak].VerifiedDefault, Is.EqualTo("gameofmir"));
         }
     }
+    [Test] public void TreeRowRedrawsWhenItsFirstChildArrives() {
+        using (var tree = new DirectoryTree { Width = 300 }) using (var row = new Bitmap(300, 32)) using (var g = Graphics.FromImage(row)) {
+            var group = new TreeNode("a"); tree.Nodes.Add(group);
+            var draw = typeof(DirectoryTree).GetMethod("OnDrawNode", Hidden);
+            int chevron() { g.Clear(Color.White); draw.Invoke(tree, new object[] { new DrawTreeNodeEventArgs(g, group, new Rectangle(0, 0, 300, 32), 0) }); return row.GetPixel(12, 16).ToArgb(); }
+            int before = chevron(); group.Nodes.Add("b");
+            Assert.That(chevron(), Is.Not.EqualTo(before));
+        }
+    }
 }
 
 public class ArchiveTests {
@@ -251,5 +260,14 @@ public class ExistingJobTests {
         var back = IO.Folder(folder, false);
         Assert.That(back.Count == 3 && back[1].Empty && back[1].X == 7 && back[2].X == 10 && back[2].Y == -4);
         Assert.That(Make.Pixel(back[0], 1, 1), Is.EqualTo(Color.Red.ToArgb()));
+    }
+    [Test] public void EnlargedThumbnailFollowsItsSourceRows() {
+        using (var b = new Bitmap(4, 4)) {
+            for (int y = 0; y < 4; y++) for (int x = 0; x < 4; x++) b.SetPixel(x, y, Color.FromArgb(y * 80, y * 80, y * 80));
+            using (var thumb = Film.MakeThumb(b, 8, 8, false)) {
+                var column = Enumerable.Range(0, 8).Select(y => (int)thumb.GetPixel(4, y).R).ToArray();
+                Assert.That(column.Skip(1).Take(6), Is.Ordered.Ascending.And.Unique, string.Join(",", column));
+            }
+        }
     }
 }
