@@ -118,12 +118,11 @@ namespace SoldaLin
             // Rows outside the visible client area, rows of degenerate size and null nodes draw
             // nothing.
             if (width < 2 || height < 2 || e.Bounds.Bottom <= 0 || e.Bounds.Top >= ClientSize.Height || e.Node == null) return;
-            TreeNode node = e.Node; bool selected = node == SelectedNode, expanded = node.IsExpanded;
+            TreeNode node = e.Node; bool selected = node == SelectedNode, expanded = node.IsExpanded, children = node.Nodes.Count > 0;
             Row row;
             if (!rows.TryGetValue(node, out row) || row.Selected != selected || row.Expanded != expanded ||
                 row.Image.Width != width || row.Image.Height != height || row.Fore != node.ForeColor ||
-                row.Back != BackColor || row.Font != Font || row.Text != node.Text ||
-                row.Children != node.Nodes.Count > 0)
+                row.Back != BackColor || row.Font != Font || row.Text != node.Text || row.Children != children)
             {
                 Bitmap image = new Bitmap(width, height, PixelFormat.Format32bppPArgb);
                 // The new bitmap is rendered before the old one is released. A failure therefore
@@ -140,7 +139,7 @@ namespace SoldaLin
                     order.Enqueue(node);
                 }
                 rows[node] = row = new Row { Image = image, Fore = node.ForeColor, Back = BackColor,
-                    Selected = selected, Expanded = expanded, Text = node.Text, Font = Font, Children = node.Nodes.Count > 0 };
+                    Selected = selected, Expanded = expanded, Text = node.Text, Font = Font, Children = children };
             }
             e.Graphics.DrawImageUnscaled(row.Image, 0, e.Bounds.Top);
         }
