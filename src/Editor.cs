@@ -56,7 +56,7 @@ namespace SoldaLin
             int count = packed & 0x1ffffff;
             // Rejects versions above 1, counts outside 1..1,000,000, and a data start too small
             // for the count or lying past the last four bytes of the stream.
-            if (version > 1 || count < 1 || count > 1000000 || dataTop < 4 + count || dataTop > r.BaseStream.Length - 4)
+            if (version > 1 || count < 1 || count > Pack.Cap || dataTop < 4 + count || dataTop > r.BaseStream.Length - 4)
                 throw new InvalidDataException("仅支持 Zircon ZL v0 / v1 独立主图层。");
             var images = new List<Cel>();
             for (int i = 0; i < count; i++)
@@ -87,10 +87,9 @@ namespace SoldaLin
                 // the stream length.
                 if (offset < 4 + dataTop || (long)offset + size > r.BaseStream.Length)
                     throw new InvalidDataException("ZL 索引越界。");
-                int zlWidth = width, zlHeight = height, version1 = version;
                 // The callback decodes version 0 as type 1 and version 1 as type 5, both with the
                 // same unpadded pitch used for size.
-                images.Add(source.Frame(offset, size, width, height, cx, cy, buf => Decode(buf, zlWidth, zlHeight, version1 == 0 ? 1 : 5, false), null));
+                images.Add(source.Frame(offset, size, width, height, cx, cy, buf => Decode(buf, width, height, version == 0 ? 1 : 5, false), null));
             }
             return images;
         }
@@ -425,15 +424,15 @@ namespace SoldaLin
         static Axis[] Steps(int count, int target, int pitch)
         {
             Axis[] steps = new Axis[target];
-            for (int pixels = 0; pixels < target; pixels++)
+            for (int position = 0; position < target; position++)
             {
-                double offset = (pixels + 0.5) * count / target - 0.5;
+                double offset = (position + 0.5) * count / target - 0.5;
                 int nearest = (int)Math.Floor(offset);
                 double fraction = offset - nearest, t = 1 - fraction;
                 int left = (int)Math.Round(-0.7 * fraction * t * t * One);
                 int right = (int)Math.Round(-0.7 * fraction * fraction * t * One);
                 int here = (int)Math.Round((1 - 2.3 * fraction * fraction + 1.3 * fraction * fraction * fraction) * One);
-                steps[pixels] = new Axis
+                steps[position] = new Axis
                 {
                     L = pitch * Math.Max(0, nearest - 1), A = pitch * Math.Max(0, nearest),
                     B = pitch * Math.Min(count - 1, nearest + 1), R = pitch * Math.Min(count - 1, nearest + 2),
@@ -528,45 +527,45 @@ namespace SoldaLin
                     // The limit is 0 at all four corners of the cell and peaks at 0.25 in its
                     // centre, so the correction fades out at source pixel positions.
                     double limit = asym >= 0 ? Math.Min(a, c) - a * c : a * c - Math.Max(0, a + c - 1);
-                    int mask = (int)(asym * limit * 0.92 * One), rgb = 0, min = 255, max = 255;
-                    // Alpha, byte 3, is handled first so the colour channels can use it. min and
-                    // max then hold the clamped alpha before and after its contrast step; both
-                    // start at 255.
+                    int diagonal = (int)(asym * limit * 0.92 * One), rgb = 0, clampedAlpha = 255, finalAlpha = 255;
+                    // Alpha, byte 3, is handled first so the colour channels can use it.
+                    // clampedAlpha and finalAlpha then hold the alpha before and after its
+                    // contrast step; both start at 255.
                     for (int ch = 3; ch >= 0; ch--)
                     {
-                        int k = x * 4 + ch, A = p[q + ch], R = p[r + ch], D = p[s + ch], I = p[t + ch];
+                        int k = x * 4 + ch, topLeft = p[q + ch], topRight = p[r + ch], bottomLeft = p[s + ch], bottomRight = p[t + ch];
                         // Each filter pass multiplies by 1024, so the cross term is shifted by 10
                         // to match. Adding 1<<19 rounds, and the shift by 20 returns to byte
                         // scale. Shift binds looser than addition, so that shift applies to the
                         // whole sum.
                         int value = pass[k + v.L] * v.W0 + pass[k + v.A] * v.W1
                             + pass[k + v.B] * v.W2 + pass[k + v.R] * v.W3
-                            + ((A + I - R - D) * mask << 10) + (1 << 19) >> 20;
-                        int n = Math.Min(Math.Min(A, R), Math.Min(D, I));
-                        int x1 = Math.Max(Math.Max(A, R), Math.Max(D, I));
+                            + ((topLeft + bottomRight - topRight - bottomLeft) * diagonal << 10) + (1 << 19) >> 20;
+                        int low = Math.Min(Math.Min(topLeft, topRight), Math.Min(bottomLeft, bottomRight));
+                        int high = Math.Max(Math.Max(topLeft, topRight), Math.Max(bottomLeft, bottomRight));
                         // Colour sharpening applies only where the pixel's alpha is at least 235
                         // and its four neighbours differ by 30 or more. It moves the value away
                         // from their mean by 3/16 of its distance.
-                        if (ch != 3 && x1 - n >= 30 && min >= 235)
-                            value += (value * 4 - A - R - D - I) * 3 >> 6;
-                        value = Math.Max(n, Math.Min(x1, value));
+                        if (ch != 3 && high - low >= 30 && clampedAlpha >= 235)
+                            value += (value * 4 - topLeft - topRight - bottomLeft - bottomRight) * 3 >> 6;
+                        value = Math.Max(low, Math.Min(high, value));
                         if (ch == 3)
                         {
-                            min = value;
+                            clampedAlpha = value;
                             // Where the neighbours' alpha spread exceeds 144, alpha is pushed away
                             // from 128 in proportion to that spread: spread 200 and value 150 give
                             // 150 + 4 = 154.
-                            if (x1 - n > 144)
-                                value = Math.Max(n, Math.Min(x1, value + ((value - 128) * (x1 - n) >> 10)));
-                            max = value;
+                            if (high - low > 144)
+                                value = Math.Max(low, Math.Min(high, value + ((value - 128) * (high - low) >> 10)));
+                            finalAlpha = value;
                         }
                         else
                         {
                             // Rescale the premultiplied colour to the adjusted alpha.
-                            if (max != min && min > 0)
-                                value = (value * max + (min >> 1)) / min;
+                            if (finalAlpha != clampedAlpha && clampedAlpha > 0)
+                                value = (value * finalAlpha + (clampedAlpha >> 1)) / clampedAlpha;
                             // A premultiplied channel may not exceed its alpha.
-                            value = Math.Min(max, value);
+                            value = Math.Min(finalAlpha, value);
                         }
                         // Shifting in alpha, red, green and blue gives 0xAARRGGBB, whose
                         // little-endian bytes match the 32bppPArgb layout.

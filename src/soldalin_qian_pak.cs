@@ -46,7 +46,7 @@ namespace SoldaLin {
             if (incoming < 1) { Error = "导入内容为空。"; return; }
             // Both inputs are capped before any addition, so Start + incoming stays at most
             // 2,000,000 and cannot overflow int.
-            if (incoming > 1000000 || total > 1000000) { Error = "资源包最多支持 " + 1000000 + " 帧。"; return; }
+            if (incoming > Pack.Cap || total > Pack.Cap) { Error = "资源包最多支持 " + Pack.Cap + " 帧。"; return; }
             if (mode == ImportMode.Selected) {
                 if (selection.Length == 0) { Error = "请先选择要覆盖的帧。"; return; }
                 // A single image is reused for every selected frame; otherwise counts must match
@@ -74,7 +74,7 @@ namespace SoldaLin {
             }
             // Final cap on the result size, because overwrite and insert can both grow the package
             // past the limit.
-            if (ResultCount > 1000000) Error = "导入后超过资源包上限 " + 1000000 + " 帧，请减少导入数量。";
+            if (ResultCount > Pack.Cap) Error = "导入后超过资源包上限 " + Pack.Cap + " 帧，请减少导入数量。";
         }
         /// <summary>
         /// Builds and returns a new list; current is only read, so callers can discard the result
