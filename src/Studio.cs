@@ -890,7 +890,7 @@ sealed class Studio : Form {
 	/// book's entry for this path.
 	/// </summary>
 	Form KeyDialog(string path, PakPrompt reason, out TextBox field, bool open=false) {
-		var dialog=UI.Dialog(open?"请填写密码":"请填写密码",303,500);
+		var dialog=UI.Dialog("请填写密码",303,500);
 		var title=UI.Text(dialog,Path.GetFileName(path),20,14,460,29,true); title.UseMnemonic=false;
 		UI.Text(dialog,reason.Message,20,48,460,59,false);
 		UI.Text(dialog,"资源密码",20,116,86,28,false);
@@ -1137,7 +1137,7 @@ sealed class Studio : Form {
 		UI.Text(left,"筛选",12,79,43,24,false).Font=UI.Font(15,false);
 		search=UI.Put(left,new TextBox{BorderStyle=BorderStyle.FixedSingle},56,80,165,26);
 		UI.Text(left,"归类",12,113,43,24,false).Font=UI.Font(15,false);
-		groupMode=UI.Choice(left,new[]{"按资源用途","按文件类型","按所在目录"},56,113,165,0); var groupChoice=groupMode; groupChoice.SelectedIndexChanged+=(s,e)=>BuildTree();
+		groupMode=UI.Choice(left,new[]{"按资源用途","按文件类型","按所在目录"},56,113,165,0); groupMode.SelectedIndexChanged+=(s,e)=>BuildTree();
 		tree=UI.Put(left,new DirectoryTree(),5,151,224,200);
 		rootPath.Font=search.Font=groupMode.Font=directoryButton.Font=UI.Font(15,false);
 		var openDir=UI.Btn(left,"导入序列",12,370,105,PickSequence,false,32);
@@ -1147,27 +1147,26 @@ sealed class Studio : Form {
 		left.Resize+=(s,e)=>{int width=left.ClientSize.Width; tree.Height=Math.Max(80,left.Height-205); tree.Width=Math.Max(160,width-10);
 			openDir.Top=passbook.Top=left.Height-43; rootPath.Width=Math.Max(144,width-25); openDir.Width=(width-31)/2; passbook.SetBounds(openDir.Right+6,openDir.Top,width-openDir.Right-19,32);
 			search.Width=groupMode.Width=Math.Max(108,width-69); directoryButton.Left=width-113;};
-		var filter=filterDelay; filter.Tick+=(s,e)=>BuildTree();
+		filterDelay.Tick+=(s,e)=>BuildTree();
 		// Typing restarts the debounce, while clearing the box rebuilds the tree at once.
-		var filterText=search; filterText.TextChanged+=(s,e)=>{filterDelay.Stop();if(search.TextLength>0)filterDelay.Start();else BuildTree();};
-		var filterBox=search; filterBox.Disposed+=(s,e)=>filterDelay.Dispose();
-		var pigMenu=new ContextMenuStrip{Font=Font}; pigMenu.Items.Add("填写并验证密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)EditPakEntry(tree.SelectedNode.Tag as string);}));
-		pigMenu.Items.Add("复制密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)CopyPassword(tree.SelectedNode.Tag as string);}));
-		pigMenu.Items.Add("验证已填密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)CheckOne(tree.SelectedNode.Tag as string);}));
-		pigMenu.Items.Add("忘记此密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)ForgetPassword(tree.SelectedNode.Tag as string);}));
-		pigMenu.Items.Add(new ToolStripSeparator()); pigMenu.Items.Add("导入密码本",null,(s,e)=>UI.Run(ImportBook));
-		tree.Disposed+=(s,e)=>pigMenu.Dispose();
+		search.TextChanged+=(s,e)=>{filterDelay.Stop();if(search.TextLength>0)filterDelay.Start();else BuildTree();};
+		search.Disposed+=(s,e)=>filterDelay.Dispose();
+		var passwordMenu=new ContextMenuStrip{Font=Font}; passwordMenu.Items.Add("填写并验证密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)EditPakEntry(tree.SelectedNode.Tag as string);}));
+		passwordMenu.Items.Add("复制密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)CopyPassword(tree.SelectedNode.Tag as string);}));
+		passwordMenu.Items.Add("验证已填密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)CheckOne(tree.SelectedNode.Tag as string);}));
+		passwordMenu.Items.Add("忘记此密码",null,(s,e)=>UI.Run(()=>{if(tree.SelectedNode!=null)ForgetPassword(tree.SelectedNode.Tag as string);}));
+		passwordMenu.Items.Add(new ToolStripSeparator()); passwordMenu.Items.Add("导入密码本",null,(s,e)=>UI.Run(ImportBook));
+		tree.Disposed+=(s,e)=>passwordMenu.Dispose();
 		// A right-click on a password-capable file selects it and opens the password menu. A
 		// left-click on a group's label toggles it; clicks on the expander glyph are left to the
 		// tree. A single click on a file is deferred with BeginInvoke so loading starts after the
 		// click has been processed.
-		tree.NodeMouseClick+=(s,e)=>{if(e.Button==MouseButtons.Right && e.Node.Tag is string && Passwords.Applies((string)e.Node.Tag)){tree.SelectedNode=e.Node;pigMenu.Show(tree,e.Location);return;}
+		tree.NodeMouseClick+=(s,e)=>{if(e.Button==MouseButtons.Right && e.Node.Tag is string && Passwords.Applies((string)e.Node.Tag)){tree.SelectedNode=e.Node;passwordMenu.Show(tree,e.Location);return;}
 			if(e.Button!=MouseButtons.Left) return;
 			if(e.Node.Tag==null){if(e.X>=e.Node.Bounds.Left){if(e.Node.IsExpanded)e.Node.Collapse();else e.Node.Expand();}}
 			else if(e.Clicks==1)BeginInvoke((Action)(()=>UI.Run(()=>PickNode(e.Node))));
 		};
-		var treeKeys=tree;
-		treeKeys.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return)UI.Run(()=>PickNode(tree.SelectedNode));};
+		tree.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return)UI.Run(()=>PickNode(tree.SelectedNode));};
 
 		var center=panel(1,1,1,1,UI.Line);
 		var split=new SplitContainer{Size=new Size(1200,750),Dock=DockStyle.Fill,SplitterWidth=6,SplitterDistance=785,Panel1MinSize=505,Panel2MinSize=292,BackColor=UI.Line,FixedPanel=FixedPanel.Panel2};
@@ -1183,11 +1182,11 @@ sealed class Studio : Form {
 		UI.Text(top,"背景",10,10,41,24,false);
 		var bg=UI.Choice(top,new[]{"深灰","黑色","白色","透明格"},52,10,84,0); bg.SelectedIndexChanged+=(s,e)=>{stage.BackgroundMode=bg.SelectedIndex;stage.Invalidate();};
 		cross=UI.Tick(top,"中心线",true,149,9,76); anchor=UI.Tick(top,"按坐标",false,228,9,78);
-		var overlayOptions=cross; overlayOptions.CheckedChanged+=(s,e)=>{stage.Cross=cross.Checked;stage.Invalidate();};
-		var overlayAnchor=anchor; overlayAnchor.CheckedChanged+=(s,e)=>{stage.UseOrigin=anchor.Checked;stage.Invalidate();};
+		cross.CheckedChanged+=(s,e)=>{stage.Cross=cross.Checked;stage.Invalidate();};
+		anchor.CheckedChanged+=(s,e)=>{stage.UseOrigin=anchor.Checked;stage.Invalidate();};
 		zoom=UI.Choice(top,new[]{"适应窗口","25%","50%","75%","100%","150%","200%","300%","400%","600%","800%"},322,10,91,4);
 		// Any entry other than "fit" is parsed as a number, so "150%" gives 150.
-		var zoomMode=zoom; zoomMode.SelectedIndexChanged+=(s,e)=>{stage.Fit=zoom.SelectedIndex==0;if(!stage.Fit)stage.Zoom=int.Parse(zoom.Text.TrimEnd('%'));stage.Invalidate();};
+		zoom.SelectedIndexChanged+=(s,e)=>{stage.Fit=zoom.SelectedIndex==0;if(!stage.Fit)stage.Zoom=int.Parse(zoom.Text.TrimEnd('%'));stage.Invalidate();};
 		UI.Btn(top,"重置视图",423,8,80,()=>{stage.ResetPan();zoom.SelectedIndex=4;},false,29);
 		// The wheel moves one step along the list but never below index 1, so it cannot switch to
 		// "fit".
@@ -1231,7 +1230,7 @@ sealed class Studio : Form {
 		// Steps through the playlist and wraps around. Passing the previous frame lets
 		// RefreshFrame repaint only the changed area.
 		timer.Tick+=(s,e)=>{int previous=film.Active;playIndex=(playIndex+1)%playlist.Length;film.Active=playlist[playIndex];RefreshFrame(previous);};
-		var interval=delay; interval.ValueChanged+=(s,e)=>timer.Interval=(int)delay.Value;
+		delay.ValueChanged+=(s,e)=>timer.Interval=(int)delay.Value;
 		AllowDrop=true;
 		DragEnter+=(s,e)=>{ if(e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect=DragDropEffects.Copy; };
 		// Image files dropped onto a thumbnail are inserted at that frame. Any other drop goes
@@ -1292,7 +1291,7 @@ sealed class Studio : Form {
 				// The X and Y fields share their cell with an 18 px axis letter. The "reference in
 				// front" box is centred and no wider than 86 px.
 				if(item==xx || item==yy){Label axis=col==0?lx:ly;axis.SetBounds(left,y,18,31);item.SetBounds(left+18,y+(31-item.Height)/2,Math.Max(10,cell-18),item.Height);}
-				else if(item==front){int width2=Math.Min(cell,86);item.SetBounds(left+(cell-width2)/2,y,width2,31);}
+				else if(item==front){int boxWidth=Math.Min(cell,86);item.SetBounds(left+(cell-boxWidth)/2,y,boxWidth,31);}
 				else item.SetBounds(left,y,cell,31);
 			}}
 			ArrangeInfo();};
@@ -1360,7 +1359,7 @@ sealed class Studio : Form {
 	}
 	void AddFramePanel(Board lower) {
 		var bar=new Board{Dock=DockStyle.Top,Height=148,BackColor=Color.White}; film.Dock=DockStyle.Fill; lower.Controls.Add(film); lower.Controls.Add(bar);
-		var heading=frameHeading=UI.Text(bar,"帧列表",10,6,60,30,true); var countLabel=UI.Text(bar,"列数",0,0,36,24,false);
+		frameHeading=UI.Text(bar,"帧列表",10,6,60,30,true); var countLabel=UI.Text(bar,"列数",0,0,36,24,false);
 		columns=UI.Num(bar,4,2,8,0,0,52);
 		columns.ValueChanged+=(s,e)=>{film.Columns=(int)columns.Value;film.Reveal(-1);};
 		// Ctrl+wheel steps the column count and keeps it within the box's range of 2–8.
@@ -1374,8 +1373,8 @@ sealed class Studio : Form {
 		smoothThumbs=UI.Tick(bar,"平滑",true,133,115,60);
 		bigThumbs=UI.Tick(bar,"大图对照",false,193,115,92); bigThumbs.Visible=false;
 		columnHint=UI.Text(bar,"Ctrl + 滚轮调列数",0,0,146,24,false); columnHint.TextAlign=ContentAlignment.MiddleRight;
-		var smooth=smoothThumbs; smooth.CheckedChanged+=(s,e)=>{film.Smooth=smoothThumbs.Checked;film.ClearCache();film.Invalidate();};
-		var comparison=bigThumbs; comparison.CheckedChanged+=(s,e)=>UI.Run(ToggleComparison);
+		smoothThumbs.CheckedChanged+=(s,e)=>{film.Smooth=smoothThumbs.Checked;film.ClearCache();film.Invalidate();};
+		bigThumbs.CheckedChanged+=(s,e)=>UI.Run(ToggleComparison);
 		thumbHints.SetToolTip(smoothThumbs,"平滑小图轮廓，最多放大至 2 倍。取消勾选后，小图按原尺寸显示。");
 		thumbHints.SetToolTip(columns,"按住 Ctrl 滚动鼠标滚轮可调整列数。");
 		bar.Disposed+=(s,e)=>thumbHints.Dispose();
@@ -1386,14 +1385,14 @@ sealed class Studio : Form {
 		// buttons split the row evenly, and the captions shorten as the bar narrows.
 		Action arrange=()=>{int width=bar.ClientSize.Width,side=10;
 			int gap=width<340?4:7;
-			int width2=width-side*2+gap,each=Math.Max(54,Math.Min(94,width2/5-gap));
+			int rowWidth=width-side*2+gap,each=Math.Max(54,Math.Min(94,rowWidth/5-gap));
 			int right=width-side;
-			heading.SetBounds(side,6,63,30); go.SetBounds(right-each,7,each,29); range.SetBounds(go.Left-gap-each,7,each,29);
-			int middle=(heading.Right+range.Left)/2; countLabel.SetBounds(middle-47,7,38,29); columns.SetBounds(middle-9,9,48,25);
+			frameHeading.SetBounds(side,6,63,30); go.SetBounds(right-each,7,each,29); range.SetBounds(go.Left-gap-each,7,each,29);
+			int middle=(frameHeading.Right+range.Left)/2; countLabel.SetBounds(middle-47,7,38,29); columns.SetBounds(middle-9,9,48,25);
 			play.SetBounds(side,44,each,29); skip.SetBounds(right-74,45,76,27); middle=(play.Right+skip.Left)/2;
 			timing.SetBounds(middle-63,44,37,29); delay.SetBounds(middle-27,46,64,25); ms.SetBounds(middle+38,44,31,29);
 			int n=actions.Length;
-			for(int i=0;i<n;i++){int a=side+width2*i/n,b=side+width2*(i+1)/n-gap;actions[i].SetBounds(a,81,Math.Max(1,b-a),29);}
+			for(int i=0;i<n;i++){int a=side+rowWidth*i/n,b=side+rowWidth*(i+1)/n-gap;actions[i].SetBounds(a,81,Math.Max(1,b-a),29);}
 			range.Text=width<351?"范围":"选范围"; go.Text=width>=360?"跳转编号":"跳转"; actions[5].Text=width>=430?"插空帧":"插空"; actions[1].Text=width>=512?"覆盖图片":"覆盖"; actions[2].Text=width>=512?"插入图片":"插入";
 			int x=width<320?6:side; dark.SetBounds(x,115,60,28); trim.SetBounds(x+60,115,73,28);
 			smoothThumbs.SetBounds(x+133,115,59,28); bigThumbs.SetBounds(x+192,115,90,28);
@@ -1440,16 +1439,16 @@ sealed class Studio : Form {
 		}
 		// The frame name gets its measured width, limited to what is left after the buttons. The
 		// rest goes to the details and reference labels.
-		int first=Math.Min(right-side-5,TextRenderer.MeasureText(name.Text,name.Font).Width+8);
-		name.SetBounds(side,6,Math.Max(30,first),30);
+		int nameWidth=Math.Min(right-side-5,TextRenderer.MeasureText(name.Text,name.Font).Width+8);
+		name.SetBounds(side,6,Math.Max(30,nameWidth),30);
 		int left=name.Right+4,span=Math.Max(1,right-left-4);
 		// The reference label takes the whole remaining span when it is narrower than 245 px and
 		// half otherwise. The details label is hidden when 36 px or less is left for it.
-		bool withRef=reference.Count>0; int second=withRef?(span<245?span:span/2):0;
-		details.Visible=span-second>36;
-		details.SetBounds(left,7,Math.Max(1,span-second-2),28);
+		bool withRef=reference.Count>0; int referenceWidth=withRef?(span<245?span:span/2):0;
+		details.Visible=span-referenceWidth>36;
+		details.SetBounds(left,7,Math.Max(1,span-referenceWidth-2),28);
 		refName.Visible=withRef;
-		refName.SetBounds(left+span-second,7,Math.Max(1,second),28);
+		refName.SetBounds(left+span-referenceWidth,7,Math.Max(1,referenceWidth),28);
 	}
 
 	/// <summary>
