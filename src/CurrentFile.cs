@@ -87,10 +87,10 @@ internal sealed class CurrentFile { public string FileName, SideName; string sta
             int pixelFrame=refreshed.FindIndex(c=>!c.Empty); if(pixelFrame>=0)using(Bitmap bitmap=refreshed[pixelFrame].Bitmap())if(bitmap.Width!=refreshed[pixelFrame].W||bitmap.Height!=refreshed[pixelFrame].H)throw new InvalidDataException("回读尺寸不一致。"); if(step!=null)step(list.Count);
             // The history change is prepared now but applied only after the swap succeeds. A lock
             // is retried only while both temporaries still exist.
-            Action old=Source.PrepareHistory(list,refreshed); while(true)try{Replace(temp,target);break;}catch(IOException error){if(!File.Exists(temp)||target!=null&&!File.Exists(target)||!wait.Retry(error))throw;}
+            Action applyHistory=Source.PrepareHistory(list,refreshed); while(true)try{Replace(temp,target);break;}catch(IOException error){if(!File.Exists(temp)||target!=null&&!File.Exists(target)||!wait.Retry(error))throw;}
             // next moves from the temporary to the real paths and is restamped, making this save
             // the new baseline.
-            next.Source.Path=next.FileName=FileName; next.SideName=SideName; old();next.stamp=Stamp(FileName);next.sideStamp=Stamp(SideName); return next;
+            next.Source.Path=next.FileName=FileName; next.SideName=SideName; applyHistory();next.stamp=Stamp(FileName);next.sideStamp=Stamp(SideName); return next;
         } finally{Cleanup(temp);Cleanup(target);}
     }
     sealed class SaveWait {

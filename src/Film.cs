@@ -106,10 +106,10 @@ internal sealed class Film : Board {
 	private void RedrawTile(int index) {
 		// This is the offset in tiles from the first visible one; tiles above the view are
 		// skipped.
-		int row = index - FirstIndex;
-		if (row < 0) return;
+		int slot = index - FirstIndex;
+		if (slot < 0) return;
 		int w = CellW, h = CellH;
-		Invalidate(new Rectangle((Width - bar.Width - Columns * w) / 2 + row % Columns * w, 4 + row / Columns * h, w, h));
+		Invalidate(new Rectangle((Width - bar.Width - Columns * w) / 2 + slot % Columns * w, 4 + slot / Columns * h, w, h));
 	}
 	public void Reveal(int previous = -1) {
 		// The range is refreshed first so that size or column changes count before Active is
@@ -207,7 +207,7 @@ internal sealed class Film : Board {
 				// The thumbnail is centred in the image area at its pixel size, without further scaling.
 				if (bmp != null) g.DrawImage(bmp, x + (imageArea.Width - bmp.Width) / 2, y + (imageArea.Height - bmp.Height) / 2, bmp.Width, bmp.Height);
 				else UI.Draw(g, item.Empty ? "空" : "异常", f, item.Empty ? (Dark ? Color.FromArgb(169, 182, 202) : UI.Muted) : Color.IndianRed, imageArea, true);
-				using (Pen active_pen = new Pen(selected || active ? UI.Blue : UI.Line, active ? 2 : 1)) g.DrawRectangle(active_pen, tile);
+				using (Pen border = new Pen(selected || active ? UI.Blue : UI.Line, active ? 2 : 1)) g.DrawRectangle(border, tile);
 				// 显示比较集中更大的帧时，标签前加“大”，格子较窄时改画下划线标记。
 				bool reference = !ReferenceEquals(item, Items[i]);
 				// Wide cells show zero-padded five-digit indices.

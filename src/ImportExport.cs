@@ -213,7 +213,7 @@ namespace SoldaLin {
                 foreach(int i in indexes) {
                     // digits zero-pads the index (7 with 4 digits gives "0007"). An empty cel with
                     // skipEmpty gets no image and no placement file, but still gets a CSV row.
-                    Cel cel = list[i]; string name = i.ToString("D" + digits), file = cel.Empty && skipEmpty != false ? "" : name + ext;
+                    Cel cel = list[i]; string name = i.ToString("D" + digits), file = cel.Empty && skipEmpty ? "" : name + ext;
                     if (file != "") {
                         using (Bitmap bitmap = cel.Bitmap()) {
                             if (ext == ".mmap") WriteMap(Path.Combine(temp, file), bitmap);

@@ -95,7 +95,7 @@ namespace SoldaLin {
 					// The top 7 bits of the dword at offset 4 act as the version. Save writes
 					// count | 0x02000000 there, which gives 0x02000000 >>> 25 = 1, so only that
 					// version is marked writable as format 6.
-					if(doc != null) { fs.Position = 4; int h = (int)r.ReadUInt32() >>> 25; fs.Position = 0; if(h == 1) doc.Format = 6; else doc.Blocked = "此 ZL 版本暂不支持原格式写回。"; }
+					if(doc != null) { fs.Position = 4; int version = (int)r.ReadUInt32() >>> 25; fs.Position = 0; if(version == 1) doc.Format = 6; else doc.Blocked = "此 ZL 版本暂不支持原格式写回。"; }
 					return Texture.ReadZL(r, source);
 				}
 				int[] pal = Pixels.DefaultColors();
@@ -319,8 +319,8 @@ namespace SoldaLin {
 					// w*h*4 bytes.
 					var raw = IO.Unzip(buf, w * h * 4, "gz", 0);
 					Require(raw.Length == w * h * 4, "资源数据或版本不匹配。");
-					int[] L = new int[w * h]; Buffer.BlockCopy(raw, 0, L, 0, raw.Length);
-					return Pixels.Make(w, h, L);
+					int[] pixels = new int[w * h]; Buffer.BlockCopy(raw, 0, pixels, 0, raw.Length);
+					return Pixels.Make(w, h, pixels);
 				}
 				if(kind == ".wzl" || kind == ".miz") {
 					// Compressed payloads inflate with a limit clamped between 65536 and
@@ -446,7 +446,7 @@ namespace SoldaLin {
 						w.Write(saved); w.Write(new byte[saved]);
 					}
 					else if(fmt == 7) { w.Write((ushort)0); Header(w, "ILIB v2.0-WEMADE", 26); w.Write(count); }
-					int officialFormat = fmt;
+					int chosenFormat = fmt;
 					// For WZL targets with a source document, the original file stays open so
 					// untouched frames can be copied.
 					using(var old = doc != null && extended ? IO.Open(doc.FileName) : null) {
@@ -460,14 +460,14 @@ namespace SoldaLin {
 						if(doc.OriginalWzl.TryGetValue(cel, out var location)) {
 							old.Position = location >> 32; pos[n] = checked((int)fs.Position);
 							for(int left = (int)location; left > 0;) {
-								int turn = old.Read(chunk, 0, Math.Min(left, chunk.Length));
-								if(turn <= 0) throw new EndOfStreamException();
-								w.Write(chunk, 0, turn); left -= turn;
+								int read = old.Read(chunk, 0, Math.Min(left, chunk.Length));
+								if(read <= 0) throw new EndOfStreamException();
+								w.Write(chunk, 0, read); left -= read;
 							}
 							step?.Invoke(n + 1);
 							continue;
 						}
-						fmt = n < doc.WzlKinds.Length && doc.WzlKinds[n] != 0 ? doc.WzlKinds[n] - 1 : officialFormat;
+						fmt = n < doc.WzlKinds.Length && doc.WzlKinds[n] != 0 ? doc.WzlKinds[n] - 1 : chosenFormat;
 					}
 					Require(cel.X >= short.MinValue && cel.X <= short.MaxValue
 						&& cel.Y >= short.MinValue && cel.Y <= short.MaxValue, "帧 " + n + " 坐标超出 16 位范围。");
@@ -483,34 +483,34 @@ namespace SoldaLin {
 						if(fmt != 6) { w.Write((short)cel.W); w.Write((short)cel.H); w.Write((short)cel.X); w.Write((short)cel.Y); }
 						if(!cel.Empty) {
 							using(var image = cel.Bitmap()) {
-								int[] L = Pixels.Get(image);
+								int[] pixels = Pixels.Get(image);
 								if(fmt == 11) {
-									var raw = new byte[L.Length * 4];
+									var raw = new byte[pixels.Length * 4];
 									// Rows are flipped bottom-up and raw-deflated behind the
 									// fields the "new" reader skips: an int 0, the length plus 6,
 									// a byte 8 and five zero bytes.
-									for(int row = 0; row < cel.H; row++) Buffer.BlockCopy(L, row * cel.W * 4, raw, (cel.H - 1 - row) * cel.W * 4, cel.W * 4);
+									for(int row = 0; row < cel.H; row++) Buffer.BlockCopy(pixels, row * cel.W * 4, raw, (cel.H - 1 - row) * cel.W * 4, cel.W * 4);
 									var z = IO.Zip(raw, "raw"); w.Write(0); w.Write(z.Length + 6); w.Write((byte)8); w.Write(new byte[5]); w.Write(z);
 								} else if(fmt == 5) {
-									var raw = new byte[L.Length * 4]; Buffer.BlockCopy(L, 0, raw, 0, raw.Length);
+									var raw = new byte[pixels.Length * 4]; Buffer.BlockCopy(pixels, 0, raw, 0, raw.Length);
 									var z = IO.Zip(raw, "gz"); w.Write(new byte[5]); w.Write(z.Length); w.Write(z);
 								} else if(fmt == 6 || fmt == 7) {
-									var raw = Texture.Encode(L, cel.W, cel.H, fmt == 7);
+									var raw = Texture.Encode(pixels, cel.W, cel.H, fmt == 7);
 									if(fmt == 7) { var z = IO.Zip(raw, "raw"); w.Write(0); w.Write(1280); w.Write(z.Length); w.Write(z); while(fs.Position % 4 != 0) w.Write((byte)0); }
 									else w.Write(raw);
 								} else {
 									// Pixels take 4 bytes for format 8, 1 byte for palette formats
 									// 2, 3 and 9, and 2 bytes otherwise; formats 0, 4 and 9 pad
 									// rows to 4 bytes.
-									bool bit = fmt == 2 || fmt == 3 || fmt == 9; int d = fmt == 8 ? 4 : bit ? 1 : 2;
+									bool paletted = fmt == 2 || fmt == 3 || fmt == 9; int d = fmt == 8 ? 4 : paletted ? 1 : 2;
 									int stride = fmt == 0 || fmt == 4 || fmt == 9 ? (cel.W * d + 3) & ~3 : cel.W * d;
 									var raw = new byte[(stride + (fmt == 10 ? (cel.W + 1) / 2 : 0)) * cel.H];
 									for(int y = 0; y < cel.H; y++) {
 										int at = (cel.H - y - 1) * stride;
-										if(fmt == 8) Buffer.BlockCopy(L, y * stride, raw, at, stride);
+										if(fmt == 8) Buffer.BlockCopy(pixels, y * stride, raw, at, stride);
 										else for(int x = 0; x < cel.W; x++) {
-											int px = L[y * cel.W + x];
-											if(bit) raw[at++] = Pixels.Nearest(px, pal, lookup);
+											int px = pixels[y * cel.W + x];
+											if(paletted) raw[at++] = Pixels.Nearest(px, pal, lookup);
 											else {
 												int c = Pixels.To565(px);
 												// Format 10 takes the color from the pixel made
@@ -536,7 +536,7 @@ namespace SoldaLin {
 				}
 				}
 				// Restores the chosen format after the per-frame overrides in the WZL loop.
-				fmt = officialFormat;
+				fmt = chosenFormat;
 				if(fmt == 3) for(int i = 0; i < count; i++) { w.Write(pos[i]); w.Write(sizes[i]); w.Write(0); }
 				// The position at offset 8 is the int that Load skips for v3, and the offsets from
 				// offset 12 onward fill the table reserved earlier.

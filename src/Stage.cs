@@ -45,7 +45,7 @@ internal sealed class Stage : Board {
 		}
 	}
 	public string Note = ""; public Action Open, Demo; public Action<int, int> MoveFrame; public Action<int> WheelZoom;
-	private Rectangle linkA, linkB;
+	private Rectangle openLink, demoLink;
 	/// <summary>
 	/// origin is the committed pan offset, delta is the live drag offset since press, and current
 	/// is the scale used by the last paint.
@@ -61,8 +61,8 @@ internal sealed class Stage : Board {
 			// On the prompt screen, clicks only test the button rectangles stored by the last
 			// paint of that screen and never start a drag.
 			if (Frame == null && Note == "") {
-				if (linkA.Contains(e.Location)) UI.Run(Open);
-				if (linkB.Contains(e.Location)) UI.Run(Demo);
+				if (openLink.Contains(e.Location)) UI.Run(Open);
+				if (demoLink.Contains(e.Location)) UI.Run(Demo);
 				return;
 			}
 			// Any button other than left pans; capturing the mouse keeps move and up events
@@ -71,7 +71,7 @@ internal sealed class Stage : Board {
 		};
 		MouseMove += (s, e) => {
 			if (drag) { delta = new Point(e.X - press.X, e.Y - press.Y); Invalidate(); }
-			Cursor = Frame == null && (linkA.Contains(e.Location) || linkB.Contains(e.Location)) ? Cursors.Hand : (drag ? Cursors.SizeAll : Cursors.Default);
+			Cursor = Frame == null && (openLink.Contains(e.Location) || demoLink.Contains(e.Location)) ? Cursors.Hand : (drag ? Cursors.SizeAll : Cursors.Default);
 		};
 		MouseUp += (s, e) => {
 			if (!drag) return; drag = false; Capture = false;
@@ -122,11 +122,11 @@ internal sealed class Stage : Board {
 			using (Font title = UI.Font(21, true), small = UI.Font(13, false)) {
 				UI.Draw(g, "把资源目录或文件拖到这里", title, Color.White, new Rectangle(0, cy - 31, Width, 36), true);
 				UI.Draw(g, "选择文件夹自动归类，也可拖入单个文件或多个目录", small, Color.FromArgb(164, 185, 212), new Rectangle(0, cy + 9, Width, 24), true);
-				linkA = new Rectangle(cx - 132, cy + 54, 126, 36); linkB = new Rectangle(cx + 6, cy + 54, 126, 36);
-				using (SolidBrush primary = new SolidBrush(UI.Blue)) g.FillRectangle(primary, linkA);
-				using (SolidBrush secondary = new SolidBrush(Color.FromArgb(55, 71, 95))) g.FillRectangle(secondary, linkB);
-				UI.Draw(g, "打开资源", small, Color.White, linkA, true);
-				UI.Draw(g, "查看示例", small, Color.White, linkB, true);
+				openLink = new Rectangle(cx - 132, cy + 54, 126, 36); demoLink = new Rectangle(cx + 6, cy + 54, 126, 36);
+				using (SolidBrush primary = new SolidBrush(UI.Blue)) g.FillRectangle(primary, openLink);
+				using (SolidBrush secondary = new SolidBrush(Color.FromArgb(55, 71, 95))) g.FillRectangle(secondary, demoLink);
+				UI.Draw(g, "打开资源", small, Color.White, openLink, true);
+				UI.Draw(g, "查看示例", small, Color.White, demoLink, true);
 			}
 			return;
 		}
