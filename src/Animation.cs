@@ -29,7 +29,7 @@ internal static class Animation {
                     for (int y = 0; y < cel.H; y++) Array.Copy(px, y * cel.W, canvas, (cel.Y - area.Y + y) * area.Width + cel.X - area.X, cel.W);
                 }
                 int[] palette; byte[] indexes = Quantise(canvas, out palette);
-                w.Write(new byte[] { 0x21, 0xF9, 4, 2 << 2 | 1 }); w.Write((ushort)Math.Max(0, Math.Min(65535, ms / 10))); w.Write(new byte[] { 255, 0 });
+                w.Write(new byte[] { 0x21, 0xF9, 4, 2 << 2 | 1 }); w.Write((ushort)Math.Max(0, Math.Min(ushort.MaxValue, ms / 10))); w.Write(new byte[] { 255, 0 });
                 w.Write((byte)0x2C); w.Write((ushort)0); w.Write((ushort)0); w.Write((ushort)area.Width); w.Write((ushort)area.Height); w.Write((byte)0x87);
                 foreach (int c in palette) { w.Write((byte)(c >> 16)); w.Write((byte)(c >> 8)); w.Write((byte)c); }
                 Lzw(w, indexes);

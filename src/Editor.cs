@@ -701,7 +701,7 @@ namespace SoldaLin
             int directory = BitConverter.ToInt32(bytes, record + 16);
             // Zero and 65535 entries are both rejected, and the directory offset must lie inside
             // the file.
-            Require(count > 0 && count < 65535 && directory > 0 && directory < stream.Length);
+            Require(count > 0 && count < ushort.MaxValue && directory > 0 && directory < stream.Length);
             stream.Position = directory;
             long declared = 0;
             var entries = new List<Entry>();

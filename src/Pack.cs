@@ -180,7 +180,7 @@ namespace SoldaLin {
 					// unused). The last entry's offset plus size marks where the table starts,
 					// because the last frame ends there. For example, 10000 bytes with the table
 					// at 9940 gives 5 frames.
-					fs.Position = count - 12; long offset = (long)r.ReadInt32() + (long)r.ReadInt32();
+					fs.Position = count - 12; long offset = (long)r.ReadInt32() + r.ReadInt32();
 					Require(offset >= 512 && offset <= count - 12 && (count - offset) % 12 == 0, "无法定位 WIS 索引。");
 					int frames = (int)(count - offset) / 12;
 					Count(frames);

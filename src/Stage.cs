@@ -47,10 +47,10 @@ internal sealed class Stage : Board {
 	public string Note = ""; public Action Open, Demo; public Action<int, int> MoveFrame; public Action<int> WheelZoom;
 	private Rectangle openLink, demoLink;
 	/// <summary>
-	/// origin is the committed pan offset, delta is the live drag offset since press, and current
-	/// is the scale used by the last paint.
+	/// origin is the committed pan offset, delta is the live drag offset since press, and
+	/// paintedScale is the scale used by the last paint.
 	/// </summary>
-	private Point origin, delta, press; private float current = 1f; private bool drag, pan;
+	private Point origin, delta, press; private float paintedScale = 1f; private bool drag, pan;
 
 	public Stage() {
 		SetStyle(ControlStyles.Opaque, true);
@@ -78,7 +78,7 @@ internal sealed class Stage : Board {
 			// A pan commits delta into origin, while a left drag divides the screen offset by the
 			// painted scale, so 30 pixels at 200% moves the frame 15 image pixels; a click without
 			// movement calls nothing.
-			if (pan) origin.Offset(delta); else if (!delta.IsEmpty && Frame != null) MoveFrame((int)Math.Round(delta.X / current), (int)Math.Round(delta.Y / current)); delta = Point.Empty; Invalidate();
+			if (pan) origin.Offset(delta); else if (!delta.IsEmpty && Frame != null) MoveFrame((int)Math.Round(delta.X / paintedScale), (int)Math.Round(delta.Y / paintedScale)); delta = Point.Empty; Invalidate();
 		};
 	}
 
@@ -134,20 +134,20 @@ internal sealed class Stage : Board {
 		cx += origin.X + (pan ? delta.X : 0); cy += origin.Y + (pan ? delta.Y : 0);
 		// Fit picks the largest scale that leaves a 50-pixel margin, floored at 0.02; an 800x600
 		// panel and a 1500x275 frame give min(750/1500, 550/275) = 0.5.
-		current = Fit && Frame != null ? Math.Max(0.02f, Math.Min((Width - 50f) / Frame.Width, (Height - 50f) / Frame.Height)) : Zoom / 100f;
+		paintedScale = Fit && Frame != null ? Math.Max(0.02f, Math.Min((Width - 50f) / Frame.Width, (Height - 50f) / Frame.Height)) : Zoom / 100f;
 		// Without UseOrigin the centre is shifted so the middle of the frame, not its origin,
 		// lands at the panel centre.
-		if (!UseOrigin && Frame != null) { cx -= (int)((X + Frame.Width / 2f) * current); cy -= (int)((Y + Frame.Height / 2f) * current); }
+		if (!UseOrigin && Frame != null) { cx -= (int)((X + Frame.Width / 2f) * paintedScale); cy -= (int)((Y + Frame.Height / 2f) * paintedScale); }
 		if (Cross) using (Pen line = new Pen(Color.FromArgb(150, 90, 159, 208)) { DashStyle = DashStyle.Dash }) { g.DrawLine(line, 0, cy, Width, cy); g.DrawLine(line, cx, 0, cx, Height); }
 		// Nearest-neighbour keeps pixels sharp at 100% and above; bicubic is used only when
 		// shrinking.
-		g.InterpolationMode = current >= 1f ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
+		g.InterpolationMode = paintedScale >= 1f ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
 		g.PixelOffsetMode = PixelOffsetMode.Half;
 		Action<Bitmap, int, int, bool> draw = (img, px, py, moving) => {
 			if (img == null) return;
 			// Only the main frame follows a left-drag preview; the reference stays in place.
 			int ox = moving && !pan ? delta.X : 0, oy = moving && !pan ? delta.Y : 0;
-			g.DrawImage(img, Destination(img, cx + ox, cy + oy, px, py, current));
+			g.DrawImage(img, Destination(img, cx + ox, cy + oy, px, py, paintedScale));
 		};
 		if (Behind) draw(Reference, RX, RY, false);
 		draw(Frame, X, Y, true);

@@ -430,8 +430,8 @@ sealed class Studio : Form {
 	void Offset() {
 		Need();
 		using (var dialog=UI.Dialog("相对偏移 · 右和下为正方向",152,400)) {
-			UI.Text(dialog,"水平",23,27,52,24,false); var dx=UI.Num(dialog,0,-32768,32767,77,26,100);
-			UI.Text(dialog,"垂直",210,27,57,24,false); var dy=UI.Num(dialog,0,-32768,32767,270,26,105);
+			UI.Text(dialog,"水平",23,27,52,24,false); var dx=UI.Num(dialog,0,short.MinValue,short.MaxValue,77,26,100);
+			UI.Text(dialog,"垂直",210,27,57,24,false); var dy=UI.Num(dialog,0,short.MinValue,short.MaxValue,270,26,105);
 			if (UI.Ask(dialog,"确定")) { int x=(int)dx.Value,y=(int)dy.Value; anchor.Checked=true; Change((f,i)=>f.At(f.X+x,f.Y+y)); }
 		}
 	}
