@@ -421,8 +421,7 @@ namespace SoldaLin
                 if (string.IsNullOrEmpty(raw) || raw.Trim() == "") continue;
                 if (Passwords.IsBook(raw))
                 {
-                    int count = keys.Import(raw);
-                    imported += count;
+                    imported += keys.Import(raw);
                     imports = useImport = true;
                     continue;
                 }
